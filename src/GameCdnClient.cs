@@ -29,8 +29,10 @@ namespace GarlaRel
     public static class GameCdnClient
     {
         public const string GamePrefix = "game/";
-        public const string DownloadUrlApi = "https://gamehub.example/php/launcher-url.php";
-        public const string LauncherCdnBase = "https://cdn.launcher.gamehub.example/";
+        public static readonly string DownloadUrlApi =
+            Environment.GetEnvironmentVariable("GARLAREL_DOWNLOAD_API") ?? "https://gamehub.example/php/launcher-url.php";
+        public static readonly string LauncherCdnBase =
+            Environment.GetEnvironmentVariable("GARLAREL_CDN_BASE") ?? "https://cdn.launcher.gamehub.example/";
         private const string DownloadApiSecret = "YOUR_DOWNLOAD_API_SECRET";
         private static readonly Regex PlainMd5 = new Regex("^[a-fA-F0-9]{32}$", RegexOptions.Compiled);
 
