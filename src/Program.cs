@@ -12,7 +12,7 @@ internal static class Program
     private const string GameFolderName = "GarlaRel";
 
     [STAThread]
-    private static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         if (LauncherSelfUpdater.TryRunUpdateHelper(args)) return 0;
         LauncherSelfUpdater.CleanupUpdateHelper();
