@@ -56,9 +56,14 @@ internal sealed class FakeCdnHandler : HttpMessageHandler
         {
             Content = new ByteArrayContent(data, from, data.Length - from)
         };
-        using (var md5 = MD5.Create())
-            response.Headers.ETag = new EntityTagHeaderValue("\"" + BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant() + "\"");
+        response.Headers.ETag = new EntityTagHeaderValue("\"" + Md5Hex(data) + "\"");
         return Task.FromResult(response);
+    }
+
+    public static string Md5Hex(byte[] data)
+    {
+        using var md5 = MD5.Create();
+        return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
     }
 }
 

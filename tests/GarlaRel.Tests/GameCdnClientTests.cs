@@ -19,10 +19,12 @@ public class GameCdnClientTests
     private static string NewGameRoot() =>
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garlarel-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    private static string Md5Hex(byte[] data)
+    private static (string Root, string Path) GameFolderWithHelloFile()
     {
-        using var md5 = MD5.Create();
-        return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+        var root = NewGameRoot();
+        var path = Path.Combine(root, "a.txt");
+        File.WriteAllText(path, "hello");
+        return (root, path);
     }
 
     [Fact]
@@ -144,9 +146,7 @@ public class GameCdnClientTests
     [InlineData(5, null, false)]
     public void LocalMatchesChecksSizeThenMd5(long size, string? md5, bool expected)
     {
-        var root = NewGameRoot();
-        var path = Path.Combine(root, "a.txt");
-        File.WriteAllText(path, "hello");
+        var (root, path) = GameFolderWithHelloFile();
         var file = new GameRemoteFile { Key = "game/a.txt", RelativePath = "a.txt", Size = size, Md5 = md5 };
 
         Assert.Equal(expected, GameCdnClient.LocalMatches(file, path, root));
@@ -155,9 +155,7 @@ public class GameCdnClientTests
     [Fact]
     public void TagOnlyFilesTrustTheFirstSeenTagAndFailOnceItChanges()
     {
-        var root = NewGameRoot();
-        var path = Path.Combine(root, "a.txt");
-        File.WriteAllText(path, "hello");
+        var (root, path) = GameFolderWithHelloFile();
         var file = new GameRemoteFile { Key = "game/a.txt", RelativePath = "a.txt", Size = 5, Etag = "v1" };
 
         Assert.True(GameCdnClient.LocalMatches(file, path, root));
@@ -169,9 +167,7 @@ public class GameCdnClientTests
     [Fact]
     public void ALegacyTagCacheInTheGameFolderIsMovedOutOfIt()
     {
-        var root = NewGameRoot();
-        var path = Path.Combine(root, "a.txt");
-        File.WriteAllText(path, "hello");
+        var (root, path) = GameFolderWithHelloFile();
         var legacy = Path.Combine(root, ".solnera-cdn-etags.json");
         File.WriteAllText(legacy, "{\"game/a.txt\": \"v1\"}");
         var file = new GameRemoteFile { Key = "game/a.txt", RelativePath = "a.txt", Size = 5, Etag = "v2" };
@@ -187,7 +183,7 @@ public class GameCdnClientTests
         var data = Encoding.UTF8.GetBytes("the content of a game file");
         var cdn = new FakeCdnHandler();
         cdn.Files["game/data/f.bin"] = data;
-        var file = new GameRemoteFile { Key = "game/data/f.bin", RelativePath = Path.Combine("data", "f.bin"), Size = data.Length, Md5 = md5 ?? Md5Hex(data) };
+        var file = new GameRemoteFile { Key = "game/data/f.bin", RelativePath = Path.Combine("data", "f.bin"), Size = data.Length, Md5 = md5 ?? FakeCdnHandler.Md5Hex(data) };
         return (cdn, file, data);
     }
 
