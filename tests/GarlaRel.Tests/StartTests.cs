@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -10,9 +11,27 @@ namespace GarlaRel.Tests;
 
 /// <summary>The start, the registry and the texts share the launcher's registry key and the address settings.</summary>
 [Collection("Machine state")]
-public class StartTests
+public class StartTests : IDisposable
 {
     private const string LegacyKeyPath = "LUXURY MTA";
+    private readonly Dictionary<string, object> _savedValues = new Dictionary<string, object>();
+
+    public StartTests()
+    {
+        using var key = LauncherRegistry.Open();
+        foreach (var name in key?.GetValueNames() ?? new string[0])
+            _savedValues[name] = key.GetValue(name);
+    }
+
+    public void Dispose()
+    {
+        Registry.CurrentUser.DeleteSubKeyTree(LauncherRegistry.KeyPath, false);
+        if (_savedValues.Count == 0)
+            return;
+        using var key = LauncherRegistry.Create();
+        foreach (var value in _savedValues)
+            key.SetValue(value.Key, value.Value);
+    }
 
     [Fact]
     public void StartCleansUpChoosesTheDriveAndDownloadsTheListedFiles()
