@@ -38,7 +38,7 @@ class Handler(BaseHTTPRequestHandler):
         elif url.path.startswith("/cdn/"):
             self.serve_file(urllib.parse.unquote(url.path[len("/cdn/"):]), send_body)
         else:
-            self.answer(404, {"error": "not found"})
+            self.answer(404, {"error": "not found"}, send_body)
 
     def signed_url(self, path):
         timestamp = self.headers.get("X-Solnera-Timestamp", "")
@@ -57,9 +57,8 @@ class Handler(BaseHTTPRequestHandler):
         self.answer(200, {"url": "http://%s:%d/cdn/%s" % (host, port, quoted)})
 
     def serve_file(self, path, send_body):
-        root = os.path.realpath(self.root)
-        full = os.path.realpath(os.path.join(root, path))
-        if not full.startswith(root + os.sep) or not os.path.isfile(full):
+        full = os.path.realpath(os.path.join(self.root, path))
+        if not full.startswith(self.root + os.sep) or not os.path.isfile(full):
             return self.answer(404, {"error": "not found"}, send_body)
         with open(full, "rb") as f:
             data = f.read()
@@ -90,7 +89,7 @@ class Handler(BaseHTTPRequestHandler):
 def main():
     if len(sys.argv) != 3:
         sys.exit("usage: cdn_server.py FOLDER PORT")
-    Handler.root = sys.argv[1]
+    Handler.root = os.path.realpath(sys.argv[1])
     server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2])), Handler)
     host, port = server.server_address[:2]
     print("GARLAREL_DOWNLOAD_API=http://%s:%d/php/launcher-url.php" % (host, port))
