@@ -581,8 +581,11 @@ namespace GarlaRel
                     {
                         existing = new FileInfo(tempPath).Length;
                         // A temp file longer than the catalog size cannot be a prefix of the right
-                        // file, so it is discarded and the download restarts.
-                        if (file.Size > 0 && existing > file.Size)
+                        // file, and one of full size with the wrong MD5 is not the right file, so
+                        // either is discarded and the download restarts.
+                        if (file.Size > 0 && (existing > file.Size || (existing == file.Size &&
+                            !string.IsNullOrEmpty(file.Md5) &&
+                            !string.Equals(ComputeMd5(tempPath), file.Md5, StringComparison.OrdinalIgnoreCase))))
                         {
                             CleanupTemp(tempPath);
                             existing = 0;
