@@ -301,7 +301,8 @@ namespace GarlaRel
                 }
             }
 
-            return true;
+            // The old exe could not be replaced: this process, the new build, goes on as the launcher.
+            return false;
         }
 
         public static void CleanupUpdateHelper()
