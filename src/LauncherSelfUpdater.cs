@@ -110,11 +110,11 @@ namespace GarlaRel
                         return ParseRemoteInfo(response);
 
                     using (var getRequest = new HttpRequestMessage(HttpMethod.Get, launcherUrl))
-                    using (var response2 = await client.SendAsync(
+                    using (var getResponse = await client.SendAsync(
                         getRequest, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
                     {
-                        response2.EnsureSuccessStatusCode();
-                        return ParseRemoteInfo(response2);
+                        getResponse.EnsureSuccessStatusCode();
+                        return ParseRemoteInfo(getResponse);
                     }
                 }
             }
@@ -271,8 +271,8 @@ namespace GarlaRel
             if (!int.TryParse(args[1], out int parentPid))
                 return true;
 
-            var target = GetCurrentExePath();
-            var source = args[2];
+            var newExe = GetCurrentExePath();
+            var oldExe = args[2];
 
             try
             {
@@ -285,11 +285,11 @@ namespace GarlaRel
             {
                 try
                 {
-                    File.Copy(target, source, true);
+                    File.Copy(newExe, oldExe, true);
                     Process.Start(new ProcessStartInfo
                     {
-                        FileName = source,
-                        WorkingDirectory = Path.GetDirectoryName(source),
+                        FileName = oldExe,
+                        WorkingDirectory = Path.GetDirectoryName(oldExe),
                         UseShellExecute = false,
                         CreateNoWindow = true
                     });
