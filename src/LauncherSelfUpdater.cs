@@ -161,9 +161,8 @@ namespace GarlaRel
             var dir = Path.GetDirectoryName(currentExe) ?? string.Empty;
             var newExe = Path.Combine(dir, Path.GetFileNameWithoutExtension(currentExe) + ".update.exe");
 
-            var exeDir = Path.GetDirectoryName(currentExe);
-            if (!string.IsNullOrEmpty(exeDir))
-                Directory.CreateDirectory(exeDir);
+            if (!string.IsNullOrEmpty(dir))
+                Directory.CreateDirectory(dir);
 
             GameCdnClient.ConfigureTls();
 
