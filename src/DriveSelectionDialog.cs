@@ -91,7 +91,7 @@ internal sealed class DriveSelectionDialog : Form
             for (var i = 0; i < _drives.Items.Count; i++)
             {
                 var item = (DriveItem)_drives.Items[i];
-                if (string.Equals(item.Path, currentRoot, System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(item.Path, currentRoot, StringComparison.OrdinalIgnoreCase))
                 {
                     selectedIndex = i;
                     break;

@@ -3,10 +3,10 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
-using System.Windows;
 
 namespace GarlaRel
 {
@@ -19,8 +19,7 @@ namespace GarlaRel
 
         public const string LauncherObjectKey = "Luxury Launcher.exe";
 
-        private static readonly System.Text.RegularExpressions.Regex PlainMd5 =
-            new System.Text.RegularExpressions.Regex("^[a-fA-F0-9]{32}$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly Regex PlainMd5 = new Regex("^[a-fA-F0-9]{32}$", RegexOptions.Compiled);
 
         public static string GetCurrentExePath()
         {
